@@ -35,14 +35,15 @@ namespace SmallFire.Tests
             return callout;
         }
 
-        private static async Task<string> Accept(SmallFire callout)
+        /// <summary>What the callout prints while it does the given step.</summary>
+        private static async Task<string> Seen(Func<Task> step)
         {
             TextWriter console = Console.Out;
             StringWriter seen = new StringWriter();
             Console.SetOut(seen);
             try
             {
-                await callout.Init();
+                await step();
             }
             finally
             {
@@ -50,6 +51,8 @@ namespace SmallFire.Tests
             }
             return seen.ToString();
         }
+
+        private static Task<string> Accept(SmallFire callout) => Seen(callout.Init);
 
         private static int FiresNear(Vector3 point, float radius) => API.GetNumberOfFiresInRange(point.X, point.Y, point.Z, radius);
 
@@ -170,14 +173,10 @@ namespace SmallFire.Tests
             Vector3 point = callout.Location;
             Assert.True(await Within10s(() => FiresNear(point, 6f) > 1));
 
-            TextWriter console = Console.Out;
-            StringWriter seen = new StringWriter();
-            Console.SetOut(seen);
-            callout.OnCancelBefore();
-            Console.SetOut(console);
+            string seen = await Seen(() => { callout.OnCancelBefore(); return Task.CompletedTask; });
 
             Assert.Equal(0, FiresNear(point, 50f));
-            Assert.Contains("LANTAVO: Fires cleared. Active Fires:0", seen.ToString());
+            Assert.Contains("LANTAVO: Fires cleared. Active Fires:0", seen);
         }
     }
 }
