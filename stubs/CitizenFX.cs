@@ -127,15 +127,7 @@ namespace CitizenFX.Core.Native
         {
             lock (fires)
             {
-                int count = 0;
-                foreach (Vector3 fire in fires.Values)
-                {
-                    if (Vector3.Distance(fire, new Vector3(x, y, z)) <= radius)
-                    {
-                        count++;
-                    }
-                }
-                return count;
+                return FiresInRange(x, y, z, radius).Count;
             }
         }
 
@@ -144,14 +136,24 @@ namespace CitizenFX.Core.Native
         {
             lock (fires)
             {
-                foreach (KeyValuePair<int, Vector3> fire in new List<KeyValuePair<int, Vector3>>(fires))
+                foreach (int handle in FiresInRange(x, y, z, radius))
                 {
-                    if (Vector3.Distance(fire.Value, new Vector3(x, y, z)) <= radius)
-                    {
-                        fires.Remove(fire.Key);
-                    }
+                    fires.Remove(handle);
                 }
             }
+        }
+
+        private static List<int> FiresInRange(float x, float y, float z, float radius)
+        {
+            List<int> handles = new List<int>();
+            foreach (KeyValuePair<int, Vector3> fire in fires)
+            {
+                if (Vector3.Distance(fire.Value, new Vector3(x, y, z)) <= radius)
+                {
+                    handles.Add(fire.Key);
+                }
+            }
+            return handles;
         }
     }
 }
