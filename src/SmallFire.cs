@@ -13,6 +13,7 @@ namespace SmallFire
     {
         private int jobSelect;
         private bool isFireDept = false;
+        private bool isCallActive = false;
         /// <summary>
         /// This is measured in milliseconds.
         /// </summary>
@@ -51,7 +52,9 @@ namespace SmallFire
             // This must run before anything that reads jobSelect, since it is the only place
             // jobSelect is assigned.
             CheckDept();
-            // The loop is started before StartFire so the fire is managed from its first tick.
+            // The loop is started before StartFire so the fire is managed from its first tick, and
+            // runs until OnCancelBefore ends the call.
+            isCallActive = true;
             TimeKeeper();
             InitBase(jobCoords[jobSelect]);
 
@@ -314,7 +317,7 @@ namespace SmallFire
         private async void TimeKeeper()
         {
             DateTime lastManaged = DateTime.Now;
-            while (true)
+            while (isCallActive)
             {
                 await BaseScript.Delay(10);
                 // The loop wakes about every 10 ms but manages fires only once more than 50 ms
@@ -355,6 +358,7 @@ namespace SmallFire
             // This passes false, so every tracked fire is cleared regardless of position, and the
             // coordinate and 35 m radius have no effect.
             stopFires(false, jobCoords[jobSelect], 35f);
+            isCallActive = false;
             // After a full clear the logged count should read 0.
             Debug.WriteLine("LANTAVO: Fires cleared. Active Fires:" + ActiveFires.Count);
         }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using CalloutAPI;
 using CitizenFX.Core;
@@ -22,6 +23,14 @@ namespace SmallFire.Tests
             private readonly int index;
             public PickRandom(int index) => this.index = index;
             public override int Next(int minValue, int maxValue) => Math.Clamp(index, minValue, maxValue - 1);
+        }
+
+        /// <summary>Counts the callout's async void loops that have started and not yet ended.</summary>
+        private class LoopCounter : SynchronizationContext
+        {
+            public int Running;
+            public override void OperationStarted() => Interlocked.Increment(ref Running);
+            public override void OperationCompleted() => Interlocked.Decrement(ref Running);
         }
 
         private static SmallFire Accepting(string department, int? index = null)
@@ -166,10 +175,15 @@ namespace SmallFire.Tests
         }
 
         [Fact]
-        public async Task EndPutsOutEveryFireOfTheCallout()
+        public async Task EndPutsOutEveryFireOfTheCalloutAndStopsItsLoop()
         {
             SmallFire callout = Accepting(FireDept);
-            await Accept(callout);
+            SynchronizationContext host = SynchronizationContext.Current;
+            LoopCounter loops = new LoopCounter();
+            SynchronizationContext.SetSynchronizationContext(loops);
+            Task accepting = Accept(callout);
+            SynchronizationContext.SetSynchronizationContext(host);
+            await accepting;
             Vector3 point = callout.Location;
             Assert.True(await Within10s(() => FiresNear(point, 6f) > 1));
 
@@ -177,6 +191,7 @@ namespace SmallFire.Tests
 
             Assert.Equal(0, FiresNear(point, 50f));
             Assert.Contains("LANTAVO: Fires cleared. Active Fires:0", seen);
+            Assert.True(await Within10s(() => loops.Running == 0));
         }
     }
 }
