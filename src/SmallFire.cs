@@ -261,7 +261,7 @@ namespace SmallFire
             }
             else if (dept.Department == "San Andreas Fire Department")
             {
-                jobSelect = random.Next(0, 13);
+                jobSelect = random.Next(0, jobCoords.Length);
                 isFireDept = true;
             }
             else
